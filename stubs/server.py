@@ -40,7 +40,7 @@ def make_cert():
     os.makedirs(STATE, exist_ok=True)
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
                     "-keyout", KEY, "-out", CERT, "-subj", "/CN=updates.example",
-                    "-addext", "subjectAltName=DNS:updates.example,DNS:*.feishu.cn,DNS:*.larksuite.com",
+                    "-addext", "subjectAltName=DNS:updates.example,DNS:*.feishu.cn,DNS:*.larksuite.com,IP:127.0.0.1",
                     "-addext", "basicConstraints=critical,CA:TRUE"],
                    check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
 
