@@ -48,7 +48,7 @@ static class Ui
     /// <summary>The next dialog titled so (any, when null) is handed to act.</summary>
     public static void Expect(string title, Action<Form> act) { expected.Enqueue(Tuple.Create(title, act)); }
 
-    /// <summary>The next message box is answered with this button (是, 否 or 确定 in any language).</summary>
+    /// <summary>The next message box is answered with this button.</summary>
     public static void Answer(DialogResult result) { Expect(null, f => Press(f, result)); }
 
     static void AnswerOpenDialogs()
@@ -71,7 +71,7 @@ static class Ui
 
     static void Press(Form form, DialogResult result)
     {
-        Button button = Controls<Button>(form).FirstOrDefault(b => b.DialogResult == result) ?? Controls<Button>(form).FirstOrDefault();
+        Button button = Controls<Button>(form).FirstOrDefault(b => b.DialogResult == result || b.Text.Replace("&", "") == result.ToString()) ?? Controls<Button>(form).FirstOrDefault();
         if (button != null) button.PerformClick(); else form.DialogResult = result;
     }
 
