@@ -35,11 +35,12 @@ upload_dir = None
 
 
 def make_cert():
+    """Each certificate gets its own subject, so cert-sync swaps a trusted older one cleanly."""
     if os.path.exists(CERT) and os.path.exists(KEY):
         return
     os.makedirs(STATE, exist_ok=True)
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650",
-                    "-keyout", KEY, "-out", CERT, "-subj", "/CN=updates.example",
+                    "-keyout", KEY, "-out", CERT, "-subj", "/O=stand-in %d/CN=updates.example" % time.time_ns(),
                     "-addext", "subjectAltName=DNS:updates.example,DNS:*.feishu.cn,DNS:*.larksuite.com,IP:127.0.0.1",
                     "-addext", "basicConstraints=critical,CA:TRUE"],
                    check=True, stdout=subprocess.DEVNULL, stderr=subprocess.DEVNULL)
