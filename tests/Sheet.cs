@@ -24,13 +24,21 @@ static class Sheet
 
     public static string NewUrl() { return "https://tests.feishu.cn/sheets/" + Guid.NewGuid().ToString("N"); }
 
+    static System.Diagnostics.Process lastBrowser;
+
+    /// <summary>
+    /// Waits first for the browser of the last window to finish closing, so that its profile is
+    /// free again.
+    /// </summary>
     public static MainForm OpenWindow(string url)
     {
+        if (lastBrowser != null) lastBrowser.WaitForExit(15000);
         File.WriteAllText(Path.Combine(Ui.Settings, "browser-path.txt"), Path.Combine(Stubs, "chromium.exe"));
         MainForm form = Ui.NewWindow();
         Ui.Get<TextBox>(form, "sheetUrlInput").Text = url;
         Ui.Click(form, "openBrowserButton");
         Assert.True(Browser(form).IsOpen, string.Join(" | ", Ui.Messages));
+        lastBrowser = Ui.Get<System.Diagnostics.Process>(Browser(form), "chromeProcess");
         return form;
     }
 
