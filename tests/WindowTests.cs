@@ -93,18 +93,15 @@ public class WindowTests
     [Fact]
     public void LocationsParseAndFormatBothWays()
     {
+        var parse = typeof(MainForm).GetMethod("TryParseLocation", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         foreach (var example in new[] { new[] { "Sheet1!f6", "Sheet1", "F6" }, new[] { "'My Sheet'!F6", "My Sheet", "F6" }, new[] { "'It''s'!A1", "It's", "A1" }, new[] { "\"Q!1\"!B2", "Q!1", "B2" }, new[] { "AA10", "", "AA10" } })
         {
             object[] args = { example[0], null, null };
-            Assert.True((bool)typeof(MainForm).GetMethod("TryParseLocation", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args));
+            Assert.True((bool)parse.Invoke(null, args));
             Assert.Equal(example[1], args[1]);
             Assert.Equal(example[2], args[2]);
         }
-        foreach (string bad in new[] { "F0", "ABCD1", "Sheet1!", "6F" })
-        {
-            object[] args = { bad, null, null };
-            Assert.False((bool)typeof(MainForm).GetMethod("TryParseLocation", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, args));
-        }
+        foreach (string bad in new[] { "F0", "ABCD1", "Sheet1!", "6F" }) Assert.False((bool)parse.Invoke(null, new object[] { bad, null, null }));
         Assert.Equal("'My Sheet'!F6", Ui.Call(typeof(MainForm), "FormatLocation", "My Sheet", "F6"));
         Assert.Equal("'It''s'!A1", Ui.Call(typeof(MainForm), "FormatLocation", "It's", "A1"));
         Assert.Equal("'Q!1'!B2", Ui.Call(typeof(MainForm), "FormatLocation", "Q!1", "B2"));
