@@ -704,6 +704,7 @@ namespace FeishuBatchAttachmentUploader
             applyingLocationText = true; startCellInput.Text = FormatLocation(selectedSheet, selectedCell); applyingLocationText = false;
             RefreshQueueView();
             UpdateSheetGroupTabCaption(group);
+            SetTabButtons(isRunning);
         }
 
         /// <summary>
@@ -1675,10 +1676,7 @@ namespace FeishuBatchAttachmentUploader
             restoreChromeButton.Enabled = !running;
             mainTableTabs.Enabled = !running;
             sheetGroupTabs.Enabled = !running;
-            addMainTableButton.Enabled = !running && mainTableGroups.Count < 5;
-            removeMainTableButton.Enabled = !running && mainTableGroups.Count > 1;
-            addSheetGroupButton.Enabled = !running && activeMainTableGroup != null && activeMainTableGroup.Sheets.Count < 5;
-            removeSheetGroupButton.Enabled = !running && activeMainTableGroup != null && activeMainTableGroup.Sheets.Count > 1;
+            SetTabButtons(running);
             sheetUrlInput.Enabled = !running;
             startCellInput.Enabled = !running;
             direction.Enabled = !running;
@@ -1695,6 +1693,14 @@ namespace FeishuBatchAttachmentUploader
             resumeButton.Enabled = running;
             stopButton.Enabled = running;
             markCompleteButton.Enabled = running;
+        }
+
+        private void SetTabButtons(bool running)
+        {
+            addMainTableButton.Enabled = !running && mainTableGroups.Count < 5;
+            removeMainTableButton.Enabled = !running && mainTableGroups.Count > 1;
+            addSheetGroupButton.Enabled = !running && activeMainTableGroup != null && activeMainTableGroup.Sheets.Count < 5;
+            removeSheetGroupButton.Enabled = !running && activeMainTableGroup != null && activeMainTableGroup.Sheets.Count > 1;
         }
 
         private void ClickPageButton(string buttonName)

@@ -225,7 +225,8 @@ public class WindowTests
             for (int i = 0; i < 5; i++) Ui.Click(form, "addSheetGroupButton");
             Assert.Equal(5, mains.TabCount);
             Assert.Equal(5, sheets.TabCount);
-            Assert.Equal(new[] { "至少保留一个主表格配置。", "每个主表格至少保留一个子表格配置。", "最多可以配置 5 个飞书主表格。", "每个主表格最多可以配置 5 个子表格。" }, Ui.Messages.Distinct().Select(m => m.Split('\n')[0]).Take(4));
+            Assert.Equal(new[] { "至少保留一个主表格配置。", "每个主表格至少保留一个子表格配置。" }, Ui.Messages.Distinct().Select(m => m.Split('\n')[0]).Take(2));
+            Assert.False(Ui.Get<Button>(form, "addMainTableButton").Enabled || Ui.Get<Button>(form, "addSheetGroupButton").Enabled);
 
             Sheet.Queue(form, Ui.TempFile("a.mp4", 1));
             Ui.Answer(DialogResult.No);
@@ -242,6 +243,12 @@ public class WindowTests
             Ui.Click(form, "removeMainTableButton");
             Assert.Equal(4, mains.TabCount);
             Assert.Equal(new[] { "主表格 1", "主表格 2", "主表格 3", "主表格 4" }, mains.TabPages.Cast<TabPage>().Select(p => p.Text));
+
+            mains.SelectedIndex = 0;
+            Ui.Call(form, "SetRunningControls", false);
+            Ui.Click(form, "addSheetGroupButton");
+            Ui.Click(form, "removeSheetGroupButton");
+            Assert.Equal(1, sheets.TabCount);
         }
         finally { form.Close(); }
     }
