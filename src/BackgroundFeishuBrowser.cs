@@ -65,7 +65,7 @@ namespace FeishuBatchAttachmentUploader
                 throw new InvalidOperationException("链接必须是飞书或 Lark 云文档地址。");
             // With a live browser and connection, only the page changes; launching again would
             // clash with the profile already in use.
-            if (chromeProcess != null && !chromeProcess.HasExited && cdp != null && cdp.IsOpen)
+            if ((chromeProcess == null || !chromeProcess.HasExited) && cdp != null && cdp.IsOpen)
             {
                 NavigateTo(sheetUrl);
                 cdp.Send("Page.bringToFront", new Dictionary<string, object>());
@@ -412,11 +412,11 @@ namespace FeishuBatchAttachmentUploader
             string script = "(() => {\n" +
                 "  const text = (document.body && document.body.innerText) || '';\n" +
                 "  const bars = Array.from(document.querySelectorAll('[role=progressbar],progress')).map(e => {\n" +
-                "    let value = Number(e.getAttribute('aria-valuenow'));\n" +
+                "    let value = e.hasAttribute('aria-valuenow') ? Number(e.getAttribute('aria-valuenow')) : NaN;\n" +
                 "    if (!Number.isFinite(value)) value = Number(e.value);\n" +
                 "    let max = Number(e.getAttribute('aria-valuemax'));\n" +
                 "    if (!Number.isFinite(max) || max <= 0) max = Number(e.max) || 100;\n" +
-                "    if (value >= 0 && value <= 1 && max === 1) value *= 100;\n" +
+                "    if (value >= 0 && value <= 1 && max === 1) { value *= 100; max = 100; }\n" +
                 "    return {value, max};\n" +
                 "  });\n" +
                 "  return JSON.stringify({text, bars});\n" +

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace FeishuBatchAttachmentUploader {
@@ -16,6 +17,8 @@ sealed class CdpConnection : IDisposable {
   int nextId;
   bool disposed;
   List<IDictionary<string, object>> pendingEvents = new List<IDictionary<string, object>>();
+  byte[] buffer = new byte[16384];
+  Task<WebSocketReceiveResult> pendingReceive;
   public CdpConnection(string webSocketUrl) {
     socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(30);
     socket.ConnectAsync(new Uri(webSocketUrl), CancellationToken.None).GetAwaiter().GetResult();
@@ -107,9 +110,14 @@ sealed class CdpConnection : IDisposable {
   /// </summary>
   string ReceiveMessage(CancellationToken cancellationToken) {
     using (var stream = new MemoryStream()) {
-      byte[] buffer = new byte[16384];
       while (true) {
-        var result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken).GetAwaiter().GetResult();
+        // Only the wait is cancelled: cancelling ReceiveAsync would abort the socket, so a
+        // receive still pending at a timeout is taken up by the next read.
+        if (pendingReceive == null) pendingReceive = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+        try { pendingReceive.Wait(cancellationToken); } catch (AggregateException) {}
+        var received = pendingReceive;
+        pendingReceive = null;
+        var result = received.GetAwaiter().GetResult();
         if (result.MessageType == WebSocketMessageType.Close) throw new InvalidOperationException("专用浏览器已关闭。");
         stream.Write(buffer, 0, result.Count);
         if (result.EndOfMessage) break;

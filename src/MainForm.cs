@@ -207,7 +207,9 @@ namespace FeishuBatchAttachmentUploader
             // cannot fire before the window exists. The periodic authorization check starts only
             // when state was loaded.
             Shown += delegate { if (activeAuthorizationState != null) authorizationTimer.Start(); authorizationCountdownTimer.Start(); StartUpdateCheck(); updateCheckTimer.Start(); };
-            FormClosing += delegate { authorizationTimer.Stop(); authorizationCountdownTimer.Stop(); updateCheckTimer.Stop(); if (browser != null) browser.Dispose(); };
+            // A close during a run stops the queue first and is carried out once the loop has
+            // unwound, like the close after a failed authorization check.
+            FormClosing += (sender, e) => { if (isRunning) { e.Cancel = true; pauseRequested = false; stopRequested = true; authorizationExitPendingClose = true; return; } authorizationTimer.Stop(); authorizationCountdownTimer.Stop(); updateCheckTimer.Stop(); if (browser != null) browser.Dispose(); };
         }
 
         private void StartUpdateCheck()
@@ -1544,8 +1546,8 @@ namespace FeishuBatchAttachmentUploader
                 SaveActiveSheetGroup();
                 isRunning = false; pauseRequested = false;
                 SetRunningControls(false);
-                // AuthorizationCheckCompleted defers closing while a run is active, so the close
-                // happens here, after the loop has unwound.
+                // AuthorizationCheckCompleted and FormClosing defer closing while a run is active,
+                // so the close happens here, after the loop has unwound.
                 if (authorizationExitPendingClose && !IsDisposed) Close();
                 else if (pendingAvailableUpdate != null && !IsDisposed)
                 {

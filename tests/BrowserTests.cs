@@ -227,11 +227,53 @@ public class BrowserTests
     }
 
     [Fact]
-    public void ClosingTheWindowClosesTheBrowser()
+    public void AnAttachmentItemThatOpensNoChooserPausesTheRunAndTheNextStartUploads()
+    {
+        string url = Sheet.NewUrl();
+        MainForm form = Sheet.OpenWindow(url);
+        try
+        {
+            Start(form, "Sheet1!A1", Ui.TempFile("later.mp4", 10));
+            PageEval(form, "(() => { const a = document.getElementById('attach'), click = a.onclick; a.onclick = () => { a.onclick = click; document.getElementById('menu').hidden = true; }; return 'OK'; })()");
+            Ui.Click(form, "startButton");
+            Assert.Contains("处理没有继续：已点击“附件”，但浏览器没有发出文件选择事件；没有触发上传。", Ui.Messages.Last());
+            Ui.Click(form, "startButton");
+            Assert.Equal(new[] { "完成" }, Ui.Rows(form, 3));
+            Assert.Equal("later.mp4", Sheet.Cells(url, "Sheet1")["A1"]);
+        }
+        finally { form.Close(); }
+    }
+
+    [Fact]
+    public void UploadProgressIsReadFromNativeAndFractionalBars()
+    {
+        MainForm form = Sheet.OpenWindow(Sheet.NewUrl());
+        try
+        {
+            var percents = new[] { "<progress value='30' max='100'></progress>", "<div role='progressbar' aria-valuenow='0.3' aria-valuemax='1'></div>" }.Select(bar =>
+            {
+                PageEval(form, "document.body.insertAdjacentHTML('beforeend', \"<span id='bar-case'>" + bar + "</span>\"); 'OK'");
+                int percent = Sheet.Browser(form).ReadSnapshot("x.mp4").Percent;
+                PageEval(form, "document.getElementById('bar-case').remove(); 'OK'");
+                return percent;
+            }).ToArray();
+            Assert.Equal(new[] { 30, 30 }, percents);
+        }
+        finally { form.Close(); }
+    }
+
+    [Fact]
+    public void ClosingTheWindowClosesTheBrowserOnceARunHasStopped()
     {
         MainForm form = Sheet.OpenWindow(Sheet.NewUrl());
         Process chrome = Ui.Get<Process>(Sheet.Browser(form), "chromeProcess");
-        form.Close();
+        Start(form, "Sheet1!A1", Ui.TempFile("big.mp4", 3000000), Ui.TempFile("next.mp4", 10));
+        var timer = new Timer { Interval = 100 };
+        timer.Tick += delegate { if (Ui.Get<Label>(form, "currentStatus").Text.StartsWith("后台上传中")) { timer.Stop(); form.Close(); } };
+        timer.Start();
+        Ui.Click(form, "startButton");
+        Assert.True(form.IsDisposed);
+        Assert.Equal("队列已停止。已完成 0 个文件。", Ui.Get<Label>(form, "currentStatus").Text);
         Assert.True(chrome.WaitForExit(15000));
     }
 }
