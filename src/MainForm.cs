@@ -1560,17 +1560,16 @@ namespace FeishuBatchAttachmentUploader
 
         /// <summary>
         /// Polls the page every 350 ms until the upload finishes, fails or shows an overwrite
-        /// prompt, or until timeoutMs passes. The start variable is named timeout but holds the
-        /// start time. On timeout it returns one last snapshot, which the caller judges by
-        /// FileNameCount.
+        /// prompt, or until timeoutMs passes. On timeout it returns one last snapshot, which the
+        /// caller judges by FileNameCount.
         /// </summary>
         private UploadSnapshot WaitForBrowserUpload(string filename, int beforeCount, int timeoutMs)
         {
-            DateTime timeout = DateTime.Now;
+            DateTime started = DateTime.Now;
             DateTime? firstSuccessfulCount = null;
             bool sawUploadProgress = false;
             DateTime lastUploadStateLog = DateTime.MinValue;
-            while ((DateTime.Now - timeout).TotalMilliseconds < timeoutMs)
+            while ((DateTime.Now - started).TotalMilliseconds < timeoutMs)
             {
                 Application.DoEvents();
                 WaitIfPaused();
