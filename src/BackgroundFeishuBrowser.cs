@@ -134,7 +134,7 @@ namespace FeishuBatchAttachmentUploader
                         }
                 }
                 catch {}
-                System.Threading.Thread.Sleep(200);
+                Thread.Sleep(200);
             }
             // debugPort stays 0 if no valid port appeared within 30 s.
             if (debugPort <= 0) throw new TimeoutException("所选浏览器没有启动远程调试接口。请尝试使用 Chrome、Edge 或其他 Chromium 浏览器。");
@@ -307,8 +307,7 @@ namespace FeishuBatchAttachmentUploader
                         "})()");
                     if (point != "NOT_FOUND" && !string.IsNullOrWhiteSpace(point))
                     {
-                        object parsed = NewSerializer().DeserializeObject(point);
-                        IDictionary<string, object> coords = parsed as IDictionary<string, object>;
+                        IDictionary<string, object> coords = NewSerializer().DeserializeObject(point) as IDictionary<string, object>;
                         if (coords != null && coords.ContainsKey("x") && coords.ContainsKey("y"))
                         {
                             clicked = true;
@@ -422,8 +421,7 @@ namespace FeishuBatchAttachmentUploader
                 "  return JSON.stringify({text, bars});\n" +
                 "})()";
             string json = EvaluateString(script);
-            JavaScriptSerializer serializer = NewSerializer();
-            IDictionary<string, object> data = serializer.DeserializeObject(json) as IDictionary<string, object>;
+            IDictionary<string, object> data = NewSerializer().DeserializeObject(json) as IDictionary<string, object>;
             string text = data != null && data.ContainsKey("text") ? Convert.ToString(data["text"]) : "";
             UploadSnapshot snapshot = new UploadSnapshot();
             snapshot.Text = text;

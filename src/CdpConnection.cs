@@ -28,7 +28,7 @@ sealed class CdpConnection : IDisposable {
     lock (sync) {
       if (!IsOpen) throw new InvalidOperationException("与专用浏览器的后台连接已断开。");
       // Ids start at 1 and rise by one per command, so each reply can be matched to its request.
-      int id = System.Threading.Interlocked.Increment(ref nextId);
+      int id = Interlocked.Increment(ref nextId);
       var payload = Serializer().Serialize(new Dictionary<string,object>{{"id", id}, {"method", method}, {"params", parameters ?? new Dictionary<string,object>()}});
       byte[] bytes = Encoding.UTF8.GetBytes(payload);
       // One 30-second budget covers both the send and every receive until the matching reply

@@ -235,7 +235,7 @@ namespace FeishuBatchAttachmentUploader
                 using (var reader = new StreamReader(stream, Encoding.UTF8, true))
                     json = reader.ReadToEnd();
                 var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                var raw = serializer.DeserializeObject(json) as System.Collections.Generic.IDictionary<string, object>;
+                var raw = serializer.DeserializeObject(json) as IDictionary<string, object>;
                 if (raw == null) return;
                 string product = raw.ContainsKey("product") ? Convert.ToString(raw["product"]) : "";
                 string version = raw.ContainsKey("version") ? Convert.ToString(raw["version"]) : "";
@@ -686,8 +686,7 @@ namespace FeishuBatchAttachmentUploader
             activeSheetGroup.RowStatuses.Clear();
             foreach (string path in filePaths)
             {
-                string filePath = path;
-                activeSheetGroup.RowStatuses.Add(visibleStatuses.ContainsKey(filePath) ? visibleStatuses[filePath] : "待上传");
+                activeSheetGroup.RowStatuses.Add(visibleStatuses.ContainsKey(path) ? visibleStatuses[path] : "待上传");
             }
         }
 
