@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Windows.Forms;
 namespace FeishuBatchAttachmentUploader {
 /// <summary>
 /// How to treat a cell that already has content: overwrite it, leave it, or end the run.

@@ -6,8 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Security;
-using System.Management;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
