@@ -359,9 +359,9 @@ namespace FeishuBatchAttachmentUploader
             root.Controls.Add(sheetLabel, 0, 1);
             sheetUrlInput.Text = ""; sheetUrlInput.Dock = DockStyle.Fill; sheetUrlInput.Margin = new Padding(4, 7, 12, 6); sheetUrlInput.Font = Font; sheetUrlInput.BorderStyle = BorderStyle.FixedSingle; sheetUrlInput.BackColor = Color.White;
             root.Controls.Add(sheetUrlInput, 1, 1); root.SetColumnSpan(sheetUrlInput, 2);
-            openBrowserButton.Text = "打开专用浏览器"; openBrowserButton.Dock = DockStyle.Fill; StyleButton(openBrowserButton, Color.FromArgb(239, 246, 255), Color.FromArgb(37, 99, 235), Color.FromArgb(191, 219, 254));
+            openBrowserButton.Dock = DockStyle.Fill; StyleButton(openBrowserButton, Color.FromArgb(239, 246, 255), Color.FromArgb(37, 99, 235), Color.FromArgb(191, 219, 254));
             var browserButtons = new TableLayoutPanel();
-            browserButtons.Dock = DockStyle.Fill; browserButtons.Margin = new Padding(0); browserButtons.ColumnCount = 2; browserButtons.RowCount = 1;
+            browserButtons.Dock = DockStyle.Fill; browserButtons.Margin = new Padding(0); browserButtons.RowCount = 1;
             browserButtons.ColumnCount = 3; browserButtons.ColumnStyles.Clear(); browserButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 34)); browserButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33)); browserButtons.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33));
             openBrowserButton.Text = "打开浏览器";
             browserButtons.Controls.Add(openBrowserButton, 0, 0);
