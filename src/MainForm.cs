@@ -110,7 +110,7 @@ namespace FeishuBatchAttachmentUploader
         private bool changingSheetGroup;
         private bool applyingLocationText;
         private TransferAuthorizationState activeAuthorizationState;
-        private bool authorizationExitPendingClose;
+        private bool closeAfterRun;
         private AvailableUpdate pendingAvailableUpdate;
         private string lastNotifiedUpdateVersion = "";
 
@@ -207,7 +207,7 @@ namespace FeishuBatchAttachmentUploader
             Shown += delegate { if (activeAuthorizationState != null) authorizationTimer.Start(); authorizationCountdownTimer.Start(); StartUpdateCheck(); updateCheckTimer.Start(); };
             // A close during a run stops the queue first and is carried out once the loop has
             // unwound, like the close after a failed authorization check.
-            FormClosing += (sender, e) => { if (isRunning) { e.Cancel = true; pauseRequested = false; stopRequested = true; authorizationExitPendingClose = true; return; } authorizationTimer.Stop(); authorizationCountdownTimer.Stop(); updateCheckTimer.Stop(); if (browser != null) browser.Dispose(); };
+            FormClosing += (sender, e) => { if (isRunning) { e.Cancel = true; pauseRequested = false; stopRequested = true; closeAfterRun = true; return; } authorizationTimer.Stop(); authorizationCountdownTimer.Stop(); updateCheckTimer.Stop(); if (browser != null) browser.Dispose(); };
         }
 
         private void StartUpdateCheck()
@@ -316,7 +316,7 @@ namespace FeishuBatchAttachmentUploader
             MessageBox.Show(this, message + "\r\n\r\n软件即将关闭。", "天逸视频传输助手", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             if (isRunning)
             {
-                authorizationExitPendingClose = true;
+                closeAfterRun = true;
                 currentStatus.Text = "授权校验失败，正在停止上传队列…";
             }
             else Close();
@@ -1545,7 +1545,7 @@ namespace FeishuBatchAttachmentUploader
                 SetRunningControls(false);
                 // AuthorizationCheckCompleted and FormClosing defer closing while a run is active,
                 // so the close happens here, after the loop has unwound.
-                if (authorizationExitPendingClose && !IsDisposed) Close();
+                if (closeAfterRun && !IsDisposed) Close();
                 else if (pendingAvailableUpdate != null && !IsDisposed)
                 {
                     AvailableUpdate update = pendingAvailableUpdate;
