@@ -442,10 +442,10 @@ namespace FeishuBatchAttachmentUploader
                     snapshot.HasProgressBar = true;
                     foreach (object barObj in bars)
                     {
-                        IDictionary<string, object> bdata = barObj as IDictionary<string, object>;
-                        if (bdata == null) continue;
-                        double value = ToDouble(bdata, "value");
-                        double maximum = ToDouble(bdata, "max");
+                        IDictionary<string, object> bar = barObj as IDictionary<string, object>;
+                        if (bar == null) continue;
+                        double value = ToDouble(bar, "value");
+                        double maximum = ToDouble(bar, "max");
                         // The first bar with a nonzero percentage wins, so an idle or finished bar
                         // reading 0 does not hide an active one. Example: value 37 with max 50
                         // gives round(3700 / 50) = 74.
